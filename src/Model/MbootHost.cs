@@ -71,6 +71,11 @@ namespace Model
 			MBOOT_FLASH_ECMD_E64K = 3,
 		};
 
+		public enum UART_CFG : byte
+		{
+			MBOOT_UART_SETHIGHBAUDRATE = 0x01,  /* top byte of lcr, baudrate in the low 24 bits */
+		};
+
 
 		[StructLayout(LayoutKind.Sequential, Pack = 1)]
 		public struct CmdHeader
