@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -10,22 +11,44 @@ using Xunit;
 namespace xr_flash_tool.Tests
 {
     //
-    // Starts the window as the program does, through Program.Main on an STA
-    // thread, and runs what a test does to it on that thread.
+    // Starts the window as the program does, through Program.Main, and runs
+    // what a test does to it on its thread. Every window runs on one STA
+    // thread: Mono's WindowsFormsSynchronizationContext, which hands
+    // BackgroundWorker's completion back, posts to the first UI thread only.
     //
     sealed class FormDriver : IDisposable
     {
-        private readonly Thread thread;
+        private static readonly BlockingCollection<Action> starts = new BlockingCollection<Action>();
+        private readonly ManualResetEventSlim closed = new ManualResetEventSlim();
         public readonly Form Form;
+
+        static FormDriver()
+        {
+            var thread = new Thread(() =>
+            {
+                foreach (Action start in starts.GetConsumingEnumerable())
+                    start();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+        }
 
         public FormDriver()
         {
             MethodInfo main = typeof(xr_flash_tool).Assembly.GetType("xr_flash_tool.Program")
                 .GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
-            thread = new Thread(() => main.Invoke(null, null));
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
+            starts.Add(() =>
+            {
+                try
+                {
+                    main.Invoke(null, null);
+                }
+                finally
+                {
+                    closed.Set();
+                }
+            });
             for (int waited = 0; Form == null || !Form.IsHandleCreated; waited += 50)
             {
                 Assert.True(waited < 20000, "the window did not open");
@@ -72,7 +95,7 @@ namespace xr_flash_tool.Tests
         public void Dispose()
         {
             Do(() => { Form.Close(); return 0; });
-            thread.Join(10000);
+            closed.Wait(10000);
         }
     }
 }
