@@ -296,7 +296,7 @@ namespace Stubs
 		}
 
 		/* MbootHost's checksum: little-endian 16-bit words, an odd last byte alone */
-		private static UInt16 CheckSum16(byte[] data, int len)
+		public static UInt16 CheckSum16(byte[] data, int len)
 		{
 			UInt16 sum = 0;
 			for (int i = 0; i + 1 < len; i += 2)

@@ -50,6 +50,17 @@ namespace xr_flash_tool.Tests
             return sp;
         }
 
+        // what the stand-in's flash holds now
+        public byte[] Flash()
+        {
+            using (var fs = new FileStream(FlashFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var copy = new MemoryStream())
+            {
+                fs.CopyTo(copy);
+                return copy.ToArray();
+            }
+        }
+
         public void Dispose()
         {
             if (Device != null)
