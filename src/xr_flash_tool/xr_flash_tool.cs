@@ -398,12 +398,18 @@ namespace xr_flash_tool
             // open file
             // try to write Image
             appendMessage("Begin to write firmware data, length " + (imgLength+IMAGE_HEADER_SIZE));
-            updateResult = writeImageData(sp, imgName);
-            // reset baudrate
-            Model.MbootHost.SetUart(sp, ((uint)Model.MbootHost.UART_CFG.MBOOT_UART_SETHIGHBAUDRATE << 24) | 115200);
-            // finish sending commands
-            sp.Close();
-            sp.Dispose();
+            try
+            {
+                updateResult = writeImageData(sp, imgName);
+            }
+            finally
+            {
+                // reset baudrate
+                Model.MbootHost.SetUart(sp, ((uint)Model.MbootHost.UART_CFG.MBOOT_UART_SETHIGHBAUDRATE << 24) | 115200);
+                // finish sending commands
+                sp.Close();
+                sp.Dispose();
+            }
         }
 
         //

@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using Stubs;
 using Xunit;
@@ -59,6 +62,23 @@ namespace xr_flash_tool.Tests
                 fs.CopyTo(copy);
                 return copy.ToArray();
             }
+        }
+
+        [DllImport("libc")]
+        private static extern int readlink(string path, byte[] buffer, int size);
+
+        private static string LinkTarget(string path)
+        {
+            var buffer = new byte[4096];
+            int length = readlink(path, buffer, buffer.Length);
+            return length < 0 ? null : Encoding.UTF8.GetString(buffer, 0, length);
+        }
+
+        // whether this process still has the host's end of the pair open
+        public bool HostPortHeldOpen()
+        {
+            string pty = LinkTarget(HostPort);
+            return Directory.GetFileSystemEntries("/proc/self/fd").Any(fd => LinkTarget(fd) == pty);
         }
 
         public void Dispose()

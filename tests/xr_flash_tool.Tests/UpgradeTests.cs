@@ -15,10 +15,11 @@ namespace xr_flash_tool.Tests
     {
         private const int Base = 0x100000;
 
-        // drop the image, pick the link's end and the baud rate, press 升级固件
+        // drop the image (if any), pick the link's end and the baud rate, press 升级固件
         private static string Upgrade(FormDriver form, BoardLink link, string image)
         {
-            form.Drop(image);
+            if (image != null)
+                form.Drop(image);
             form.Do(() =>
             {
                 var port = form.Find<ComboBox>("comboBox_comSelect");
@@ -68,6 +69,20 @@ namespace xr_flash_tool.Tests
             finally
             {
                 File.Delete(imageFile);
+            }
+        }
+
+        [Fact]
+        public void UpgradeWithoutImageFailsAndReleasesThePort()
+        {
+            using (var link = new BoardLink())
+            using (var form = new FormDriver())
+            {
+                string log = Upgrade(form, link, null);
+                Assert.EndsWith("Finish update fiwmware, result: fail\n", log);
+                Assert.Equal(115200, link.Device.BaudRate);
+                Assert.False(link.HostPortHeldOpen());
+                Assert.True(form.Do(() => form.Find<Button>("button_update").Enabled));
             }
         }
 
