@@ -45,6 +45,7 @@ namespace xr_flash_tool
             // 
             // comboBox_baudSet
             // 
+            this.comboBox_baudSet.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.comboBox_baudSet.Font = new System.Drawing.Font("Arial Unicode MS", 9F);
             this.comboBox_baudSet.FormattingEnabled = true;
             this.comboBox_baudSet.Items.AddRange(new object[] {

@@ -15,6 +15,8 @@ namespace xr_flash_tool.Tests
                 var baud = form.Find<ComboBox>("comboBox_baudSet");
                 Assert.Equal("921600", form.Do(() => baud.Text));
                 Assert.Equal(2, form.Do(() => baud.SelectedIndex));
+                // a rate typed into the box has no index in baudrateArray: the box takes only its own
+                Assert.Equal(ComboBoxStyle.DropDownList, form.Do(() => baud.DropDownStyle));
             }
         }
 
