@@ -297,7 +297,7 @@ namespace Model
 			CmdID Cmd;
 			uint CmdLen = (uint)(len + Marshal.SizeOf(typeof(CmdRW)) - HEADER_LENGTH);
 
-			byte[] cmdAckB = new byte[12 + CmdLen];
+			byte[] cmdAckB = new byte[HEADER_LENGTH + CmdLen];
 			Console.WriteLine(TAG + "WriteBytes: addr " + Convert.ToString((long)addr, 16) + ", len " + len);
 			fixed (byte* B = cmdAckB)
 			{
@@ -331,16 +331,16 @@ namespace Model
 				pw->CmdID = Cmd;
 				pw->Addr = addr;
 				Buffer.BlockCopy(data, 0, cmdAckB, Marshal.SizeOf(typeof(CmdRW)), (int)len);
-				pw->Hdr.Checksum = (UInt16)~CheckSum16(cmdAckB, 12 + CmdLen);
+				pw->Hdr.Checksum = (UInt16)~CheckSum16(cmdAckB, HEADER_LENGTH + CmdLen);
 				/* big-endians */
 				pw->Hdr.Payloadlen = Swap32(pw->Hdr.Payloadlen);
 				pw->Addr = Swap32(pw->Addr);
 				pw->Hdr.Checksum = Swap16(pw->Hdr.Checksum);
 
 				ClearInBuffer(sp);
-				SendData(sp, cmdAckB, 0, 12 + CmdLen);
+				SendData(sp, cmdAckB, 0, HEADER_LENGTH + CmdLen);
 
-				ReceiveData(sp, cmdAckB, 0, 12);
+				ReceiveData(sp, cmdAckB, 0, HEADER_LENGTH);
 				if (pa->Hdr.Magic != HEADER_MAGIC)
 				{
 					System.Console.WriteLine(TAG + "WriteBytes Invalid response!!");
@@ -349,7 +349,7 @@ namespace Model
 				}
 				if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 				{
-					ReceiveData(sp, cmdAckB, 12, 1);
+					ReceiveData(sp, cmdAckB, HEADER_LENGTH, 1);
 					System.Console.WriteLine(TAG + "WriteBytes Response eflag is set, type {0}!!", pa->err);
 					return -pa->err;
 				}
@@ -366,7 +366,7 @@ namespace Model
 
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 					{
-						if (CheckSum16(cmdAckB, 12) != 0xFFFF)
+						if (CheckSum16(cmdAckB, HEADER_LENGTH) != 0xFFFF)
 						{
 							System.Console.WriteLine(TAG + "WriteByte data response checksum error");
 							return -1;
@@ -419,7 +419,7 @@ namespace Model
 				}
 				pw->CmdID = Cmd;
 				pw->Addr = addr;
-				pw->Hdr.Checksum = (UInt16)~CheckSum16(cmd_respB, 12 + CmdLen);
+				pw->Hdr.Checksum = (UInt16)~CheckSum16(cmd_respB, HEADER_LENGTH + CmdLen);
 
 				/* big-endians */
 				pw->Hdr.Payloadlen = Swap32(pw->Hdr.Payloadlen);
@@ -427,9 +427,9 @@ namespace Model
 				pw->Hdr.Checksum = Swap16(pw->Hdr.Checksum);
 
 				ClearInBuffer(sp);
-				SendData(sp, cmd_respB, 0, 12 + CmdLen);
+				SendData(sp, cmd_respB, 0, HEADER_LENGTH + CmdLen);
 
-				ReceiveData(sp, cmd_respB, 0, 12);
+				ReceiveData(sp, cmd_respB, 0, HEADER_LENGTH);
 				if (pa->Hdr.Magic != HEADER_MAGIC)
 				{
 					System.Console.WriteLine(TAG + "ReadBytes Invalid response!!");
@@ -438,7 +438,7 @@ namespace Model
 				}
 				if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 				{
-					ReceiveData(sp, cmd_respB, 12, 1);
+					ReceiveData(sp, cmd_respB, HEADER_LENGTH, 1);
 					System.Console.WriteLine(TAG + "ReadBytes Response eflag is set, type {0}!!", pa->err);
 					return -pa->err;
 				}
@@ -453,10 +453,10 @@ namespace Model
 						return -1;
 					}
 
-					ReceiveData(sp, cmd_respB, 12, len);
+					ReceiveData(sp, cmd_respB, HEADER_LENGTH, len);
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 					{
-						if (CheckSum16(cmd_respB, 12 + len) != 0xFFFF)
+						if (CheckSum16(cmd_respB, HEADER_LENGTH + len) != 0xFFFF)
 						{
 							System.Console.WriteLine(TAG + "ReadByte data response checksum error");
 							return -1;
@@ -490,7 +490,7 @@ namespace Model
 				pc->Addr = addr;
 				pc->Dlen = len;
 				pc->Dcs = (UInt16)~CheckSum16(data, len); /* host is little-endians */
-				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_dataB, 12 + CmdLen);
+				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_dataB, HEADER_LENGTH + CmdLen);
 
 				pc->Hdr.Payloadlen = Swap32(pc->Hdr.Payloadlen);
 				pc->Addr = Swap32(pc->Addr);
@@ -499,9 +499,9 @@ namespace Model
 				pc->Hdr.Checksum = Swap16(pc->Hdr.Checksum);
 
 				ClearInBuffer(sp);
-				SendData(sp, cmd_dataB, 0, 12 + CmdLen);
+				SendData(sp, cmd_dataB, 0, HEADER_LENGTH + CmdLen);
 
-				ReceiveData(sp, cmd_dataB, 0, 12);
+				ReceiveData(sp, cmd_dataB, 0, HEADER_LENGTH);
 				if (pa->Hdr.Magic != HEADER_MAGIC)
 				{
 					System.Console.WriteLine(TAG + "StreamWrite Invalid response!!");
@@ -510,7 +510,7 @@ namespace Model
 				}
 				if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 				{
-					ReceiveData(sp, cmd_dataB, 12, 1);
+					ReceiveData(sp, cmd_dataB, HEADER_LENGTH, 1);
 					System.Console.WriteLine(TAG + "StreamWrite Response eflag is set, type {0}!!", pa->err);
 					return -pa->err;
 				}
@@ -527,7 +527,7 @@ namespace Model
 
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 					{
-						if (CheckSum16(cmd_dataB, 12) != 0xFFFF)
+						if (CheckSum16(cmd_dataB, HEADER_LENGTH) != 0xFFFF)
 						{
 							System.Console.WriteLine(TAG + "StreamWrite cmd response checksum error");
 							return -1;
@@ -536,7 +536,7 @@ namespace Model
 
 					SendData(sp, data, 0, len);
 
-					ReceiveData(sp, cmd_dataB, 0, 12);
+					ReceiveData(sp, cmd_dataB, 0, HEADER_LENGTH);
 					if (pa->Hdr.Magic != HEADER_MAGIC)
 					{
 						System.Console.WriteLine(TAG + "StreamWrite data invalid response!!");
@@ -545,7 +545,7 @@ namespace Model
 					}
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 					{
-						ReceiveData(sp, cmd_dataB, 12, 1);
+						ReceiveData(sp, cmd_dataB, HEADER_LENGTH, 1);
 						System.Console.WriteLine(TAG + "StreamWrite data response eflag is set, type {0}!!", pa->err);
 						return -pa->err;
 					}
@@ -562,7 +562,7 @@ namespace Model
 
 						if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 						{
-							if (CheckSum16(cmd_dataB, 12) != 0xFFFF)
+							if (CheckSum16(cmd_dataB, HEADER_LENGTH) != 0xFFFF)
 							{
 								System.Console.WriteLine(TAG + "StreamWrite data response checksum error");
 								return -1;
@@ -594,7 +594,7 @@ namespace Model
 				pc->CmdID = CmdID.MBOOT_CMDID_SEQRD;
 				pc->Addr = addr;
 				pc->Dlen = len;
-				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_dataB, 12 + CmdLen);
+				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_dataB, HEADER_LENGTH + CmdLen);
 
 				pc->Hdr.Payloadlen = Swap32(pc->Hdr.Payloadlen);
 				pc->Addr = Swap32(pc->Addr);
@@ -602,9 +602,9 @@ namespace Model
 				pc->Hdr.Checksum = Swap16(pc->Hdr.Checksum);
 
 				ClearInBuffer(sp);
-				SendData(sp, cmd_dataB, 0, 12 + CmdLen);
+				SendData(sp, cmd_dataB, 0, HEADER_LENGTH + CmdLen);
 
-				ReceiveData(sp, cmd_dataB, 0, 12);
+				ReceiveData(sp, cmd_dataB, 0, HEADER_LENGTH);
 				if (pa->Hdr.Magic != HEADER_MAGIC)
 				{
 					System.Console.WriteLine(TAG + "StreamRead invalid response!!");
@@ -613,7 +613,7 @@ namespace Model
 				}
 				if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 				{
-					ReceiveData(sp, cmd_dataB, 12, 1);
+					ReceiveData(sp, cmd_dataB, HEADER_LENGTH, 1);
 					System.Console.WriteLine(TAG + "StreamRead cmd response eflag is set, type {0}!!", pa->err);
 					return -pa->err;
 				}
@@ -631,7 +631,7 @@ namespace Model
 					ReceiveData(sp, data, 0, len);
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 					{
-						if (CheckSum16(cmd_dataB, 12) + CheckSum16(data, len) != 0xFFFF)
+						if (CheckSum16(cmd_dataB, HEADER_LENGTH) + CheckSum16(data, len) != 0xFFFF)
 						{
 							System.Console.WriteLine(TAG + "StreamRead response data checksum error");
 							return -1;
@@ -662,16 +662,16 @@ namespace Model
 				pc->Hdr.Payloadlen = CmdLen;
 				pc->CmdID = CmdID.MBOOT_CMDID_SETUART;
 				pc->Lcr = lcr;
-				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_dataB, 12 + CmdLen);
+				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_dataB, HEADER_LENGTH + CmdLen);
 
 				pc->Hdr.Payloadlen = Swap32(pc->Hdr.Payloadlen);
 				pc->Hdr.Checksum = Swap16(pc->Hdr.Checksum);
 				pc->Lcr = Swap32(pc->Lcr);
 
 				ClearInBuffer(sp);
-				SendData(sp, cmd_dataB, 0, 12 + CmdLen);
+				SendData(sp, cmd_dataB, 0, HEADER_LENGTH + CmdLen);
 
-				ReceiveData(sp, cmd_dataB, 0, 12);
+				ReceiveData(sp, cmd_dataB, 0, HEADER_LENGTH);
 				if (pa->Hdr.Magic != HEADER_MAGIC)
 				{
 					System.Console.WriteLine(TAG + "SetUart invalid response!!");
@@ -680,7 +680,7 @@ namespace Model
 				}
 				if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 				{
-					ReceiveData(sp, cmd_dataB, 12, 1);
+					ReceiveData(sp, cmd_dataB, HEADER_LENGTH, 1);
 					System.Console.WriteLine(TAG + "SetUart response eflag is set, type {0}!!", pa->err);
 					return -pa->err;
 				}
@@ -696,7 +696,7 @@ namespace Model
 					}
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 					{
-						if (CheckSum16(cmd_dataB, 12) != 0xFFFF)
+						if (CheckSum16(cmd_dataB, HEADER_LENGTH) != 0xFFFF)
 						{
 							System.Console.WriteLine(TAG + "SetUart response checksum error");
 							return -1;
@@ -731,15 +731,15 @@ namespace Model
 				pc->Hdr.Payloadlen = CmdLen;
 				pc->CmdID = CmdID.MBOOT_CMDID_SETJTAG;
 				pc->Mode = mode;
-				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_resp, 12 + CmdLen);
+				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_resp, HEADER_LENGTH + CmdLen);
 
 				pc->Hdr.Payloadlen = Swap32(pc->Hdr.Payloadlen);
 				pc->Hdr.Checksum = Swap16(pc->Hdr.Checksum);
 
 				ClearInBuffer(sp);
-				SendData(sp, cmd_resp, 0, 12 + CmdLen);
+				SendData(sp, cmd_resp, 0, HEADER_LENGTH + CmdLen);
 
-				ReceiveData(sp, cmd_resp, 0, 12);
+				ReceiveData(sp, cmd_resp, 0, HEADER_LENGTH);
 				if (pa->Hdr.Magic != HEADER_MAGIC)
 				{
 					System.Console.WriteLine(TAG + "SetJtag invalid response!!");
@@ -748,7 +748,7 @@ namespace Model
 				}
 				if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 				{
-					ReceiveData(sp, cmd_resp, 12, 1);
+					ReceiveData(sp, cmd_resp, HEADER_LENGTH, 1);
 					System.Console.WriteLine(TAG + "SetJtag response eflag is set, type {0}!!", pa->err);
 					return -pa->err;
 				}
@@ -765,7 +765,7 @@ namespace Model
 
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 					{
-						if (CheckSum16(cmd_resp, 12) != 0xFFFF)
+						if (CheckSum16(cmd_resp, HEADER_LENGTH) != 0xFFFF)
 						{
 							System.Console.WriteLine(TAG + "SetJtag response checksum error");
 							return -1;
@@ -794,15 +794,15 @@ namespace Model
 				pc->Hdr.Checksum = 0;
 				pc->Hdr.Payloadlen = CmdLen;
 				pc->CmdID = CmdID.MBOOT_CMDID_REBOOT;
-				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_resp, 12 + CmdLen);
+				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_resp, HEADER_LENGTH + CmdLen);
 
 				pc->Hdr.Payloadlen = Swap32(pc->Hdr.Payloadlen);
 				pc->Hdr.Checksum = Swap16(pc->Hdr.Checksum);
 
 				ClearInBuffer(sp);
-				SendData(sp, cmd_resp, 0, 12 + CmdLen);
+				SendData(sp, cmd_resp, 0, HEADER_LENGTH + CmdLen);
 
-				ReceiveData(sp, cmd_resp, 0, 12);
+				ReceiveData(sp, cmd_resp, 0, HEADER_LENGTH);
 				if (pa->Hdr.Magic != HEADER_MAGIC)
 				{
 					System.Console.WriteLine(TAG + "SysReboot invalid response!!");
@@ -811,7 +811,7 @@ namespace Model
 				}
 				if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 				{
-					ReceiveData(sp, cmd_resp, 12, 1);
+					ReceiveData(sp, cmd_resp, HEADER_LENGTH, 1);
 					System.Console.WriteLine(TAG + "SysReboot response eflag is set, type {0}!!", pa->err);
 					return -pa->err;
 				}
@@ -828,7 +828,7 @@ namespace Model
 
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 					{
-						if (CheckSum16(cmd_resp, 12) != 0xFFFF)
+						if (CheckSum16(cmd_resp, HEADER_LENGTH) != 0xFFFF)
 						{
 							System.Console.WriteLine(TAG + "SysReboot response checksum error");
 							return -1;
@@ -859,16 +859,16 @@ namespace Model
 				spc->Hdr.Payloadlen = CmdLen;
 				spc->CmdID = CmdID.MBOOT_CMDID_SETPC;
 				spc->Arg = pc;
-				spc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_resp, 12 + CmdLen);
+				spc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_resp, HEADER_LENGTH + CmdLen);
 
 				spc->Hdr.Payloadlen = Swap32(spc->Hdr.Payloadlen);
 				spc->Hdr.Checksum = Swap16(spc->Hdr.Checksum);
 				spc->Arg = Swap32(spc->Arg);
 
 				ClearInBuffer(sp);
-				SendData(sp, cmd_resp, 0, 12 + CmdLen);
+				SendData(sp, cmd_resp, 0, HEADER_LENGTH + CmdLen);
 
-				ReceiveData(sp, cmd_resp, 0, 12);
+				ReceiveData(sp, cmd_resp, 0, HEADER_LENGTH);
 				if (pa->Hdr.Magic != HEADER_MAGIC)
 				{
 					System.Console.WriteLine(TAG + "SetPC invalid response!!");
@@ -877,7 +877,7 @@ namespace Model
 				}
 				if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 				{
-					ReceiveData(sp, cmd_resp, 12, 1);
+					ReceiveData(sp, cmd_resp, HEADER_LENGTH, 1);
 					System.Console.WriteLine(TAG + "SetPC response eflag is set, type {0}!!", pa->err);
 					return -pa->err;
 				}
@@ -893,7 +893,7 @@ namespace Model
 					}
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 					{
-						if (CheckSum16(cmd_resp, 12) != 0xFFFF)
+						if (CheckSum16(cmd_resp, HEADER_LENGTH) != 0xFFFF)
 						{
 							System.Console.WriteLine(TAG + "SetPC response checksum error");
 							return -1;
@@ -924,15 +924,15 @@ namespace Model
 				pc->Hdr.Payloadlen = CmdLen;
 				pc->CmdID = CmdID.MBOOT_CMDID_SETCKCS;
 				pc->Mode = check;
-				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_resp, 12 + CmdLen);
+				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_resp, HEADER_LENGTH + CmdLen);
 
 				pc->Hdr.Payloadlen = Swap32(pc->Hdr.Payloadlen);
 				pc->Hdr.Checksum = Swap16(pc->Hdr.Checksum);
 
 				ClearInBuffer(sp);
-				SendData(sp, cmd_resp, 0, 12 + CmdLen);
+				SendData(sp, cmd_resp, 0, HEADER_LENGTH + CmdLen);
 
-				ReceiveData(sp, cmd_resp, 0, 12);
+				ReceiveData(sp, cmd_resp, 0, HEADER_LENGTH);
 				if (pa->Hdr.Magic != HEADER_MAGIC)
 				{
 					System.Console.WriteLine(TAG + "SetCheckCS invalid response!!");
@@ -941,7 +941,7 @@ namespace Model
 				}
 				if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 				{
-					ReceiveData(sp, cmd_resp, 12, 1);
+					ReceiveData(sp, cmd_resp, HEADER_LENGTH, 1);
 					System.Console.WriteLine(TAG + "SetCheckCS response eflag is set, type {0}!!", pa->err);
 					return -pa->err;
 				}
@@ -958,7 +958,7 @@ namespace Model
 
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 					{
-						if (CheckSum16(cmd_resp, 12) != 0xFFFF)
+						if (CheckSum16(cmd_resp, HEADER_LENGTH) != 0xFFFF)
 						{
 							System.Console.WriteLine(TAG + "SetCheckCS response checksum error");
 							return -1;
@@ -987,15 +987,15 @@ namespace Model
 				pc->Hdr.Checksum = 0;
 				pc->Hdr.Payloadlen = CmdLen;
 				pc->CmdID = CmdID.MBOOT_CMDID_FLASH_GETINFO;
-				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_ackB, 12 + CmdLen);
+				pc->Hdr.Checksum = (UInt16)~CheckSum16(cmd_ackB, HEADER_LENGTH + CmdLen);
 
 				pc->Hdr.Payloadlen = Swap32(pc->Hdr.Payloadlen);
 				pc->Hdr.Checksum = Swap16(pc->Hdr.Checksum);
 
 				ClearInBuffer(sp);
-				SendData(sp, cmd_ackB, 0, 12 + CmdLen);
+				SendData(sp, cmd_ackB, 0, HEADER_LENGTH + CmdLen);
 
-				ReceiveData(sp, cmd_ackB, 0, 12);
+				ReceiveData(sp, cmd_ackB, 0, HEADER_LENGTH);
 				if (pa->Hdr.Magic != HEADER_MAGIC)
 				{
 					System.Console.WriteLine(TAG + "FlashGetInfo invalid response!!");
@@ -1004,7 +1004,7 @@ namespace Model
 				}
 				if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 				{
-					ReceiveData(sp, cmd_ackB, 12, 1);
+					ReceiveData(sp, cmd_ackB, HEADER_LENGTH, 1);
 					System.Console.WriteLine(TAG + "FlashGetInfo response eflag is set, type {0}!!", pa->err);
 					return -pa->err;
 				}
@@ -1024,7 +1024,7 @@ namespace Model
 						ReceiveData(sp, info, 0, pa->Hdr.Payloadlen);
 						if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 						{
-							if (CheckSum16(cmd_ackB, 12) + CheckSum16(info, pa->Hdr.Payloadlen) != 0xFFFF)
+							if (CheckSum16(cmd_ackB, HEADER_LENGTH) + CheckSum16(info, pa->Hdr.Payloadlen) != 0xFFFF)
 							{
 								System.Console.WriteLine(TAG + "FlashGetInfo response checksum error");
 								return -1;
@@ -1060,7 +1060,7 @@ namespace Model
 				{
 					pe->Addr = addr;
 				}
-				pe->Hdr.Checksum = (UInt16)~CheckSum16(cmd_ackB, 12 + CmdLen);
+				pe->Hdr.Checksum = (UInt16)~CheckSum16(cmd_ackB, HEADER_LENGTH + CmdLen);
 
 				pe->Hdr.Payloadlen = Swap32(pe->Hdr.Payloadlen);
 				pe->Hdr.Checksum = Swap16(pe->Hdr.Checksum);
@@ -1070,9 +1070,9 @@ namespace Model
 				}
 
 				ClearInBuffer(sp);
-				SendData(sp, cmd_ackB, 0, 12 + CmdLen);
+				SendData(sp, cmd_ackB, 0, HEADER_LENGTH + CmdLen);
 
-				ReceiveData(sp, cmd_ackB, 0, 12);
+				ReceiveData(sp, cmd_ackB, 0, HEADER_LENGTH);
 				if (pa->Hdr.Magic != HEADER_MAGIC)
 				{
 					System.Console.WriteLine(TAG + "FlashErase invalid response!!");
@@ -1081,7 +1081,7 @@ namespace Model
 				}
 				if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 				{
-					ReceiveData(sp, cmd_ackB, 12, 1);
+					ReceiveData(sp, cmd_ackB, HEADER_LENGTH, 1);
 					System.Console.WriteLine(TAG + "FlashErase response eflag is set, type {0}!!", pa->err);
 					return -pa->err;
 				}
@@ -1097,7 +1097,7 @@ namespace Model
 					}
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 					{
-						if (CheckSum16(cmd_ackB, 12) != 0xFFFF)
+						if (CheckSum16(cmd_ackB, HEADER_LENGTH) != 0xFFFF)
 						{
 							System.Console.WriteLine(TAG + "FlashErase response checksum error");
 							return -1;
@@ -1141,7 +1141,7 @@ namespace Model
 					pf->SecNum = 32;
 					Buffer.BlockCopy(data, i * oncesz, writeB, 0, oncesz);
 					pf->Dcs = (UInt16)~CheckSum16(writeB, (uint)oncesz);
-					pf->Hdr.Checksum = (UInt16)~CheckSum16(cmd_ackB, 12 + CmdLen);
+					pf->Hdr.Checksum = (UInt16)~CheckSum16(cmd_ackB, HEADER_LENGTH + CmdLen);
 
 					pf->Hdr.Payloadlen = Swap32(pf->Hdr.Payloadlen);
 					pf->Sector = Swap32(pf->Sector);
@@ -1150,9 +1150,9 @@ namespace Model
 					pf->Hdr.Checksum = Swap16(pf->Hdr.Checksum);
 
 					ClearInBuffer(sp);
-					SendData(sp, cmd_ackB, 0, 12 + CmdLen);
+					SendData(sp, cmd_ackB, 0, HEADER_LENGTH + CmdLen);
 
-					ReceiveData(sp, cmd_ackB, 0, 12);
+					ReceiveData(sp, cmd_ackB, 0, HEADER_LENGTH);
 					if (pa->Hdr.Magic != HEADER_MAGIC)
 					{
 						System.Console.WriteLine(TAG + "FlashWrite invalid response!!");
@@ -1161,7 +1161,7 @@ namespace Model
 					}
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 					{
-						ReceiveData(sp, cmd_ackB, 12, 1);
+						ReceiveData(sp, cmd_ackB, HEADER_LENGTH, 1);
 						System.Console.WriteLine(TAG + "FlashWrite sector {0} failed(cmd), eflag is set, type {1}!!", sector + 32 * i, pa->err);
 						return -pa->err;
 					}
@@ -1178,7 +1178,7 @@ namespace Model
 
 						if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 						{
-							if (CheckSum16(cmd_ackB, 12) != 0xFFFF)
+							if (CheckSum16(cmd_ackB, HEADER_LENGTH) != 0xFFFF)
 							{
 								System.Console.WriteLine(TAG + "FlashWrite cmd response checksum error");
 								return -1;
@@ -1187,7 +1187,7 @@ namespace Model
 
 						SendData(sp, writeB, 0, (uint)oncesz);
 
-						ReceiveData(sp, cmd_ackB, 0, 12);
+						ReceiveData(sp, cmd_ackB, 0, HEADER_LENGTH);
 						if (pa->Hdr.Magic != HEADER_MAGIC)
 						{
 							System.Console.WriteLine(TAG + "FlashWrite data invalid response!!");
@@ -1196,7 +1196,7 @@ namespace Model
 						}
 						if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 						{
-							ReceiveData(sp, cmd_ackB, 12, 1);
+							ReceiveData(sp, cmd_ackB, HEADER_LENGTH, 1);
 							System.Console.WriteLine(TAG + "FlashWrite sector {0} failed(data), eflag is set, type {1}!!", sector + 32 * i, pa->err);
 							return -pa->err;
 						}
@@ -1213,7 +1213,7 @@ namespace Model
 
 							if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 							{
-								if (CheckSum16(cmd_ackB, 12) != 0xFFFF)
+								if (CheckSum16(cmd_ackB, HEADER_LENGTH) != 0xFFFF)
 								{
 									System.Console.WriteLine(TAG + "FlashWrite data response checksum error");
 									return -1;
@@ -1236,7 +1236,7 @@ namespace Model
 					pf->SecNum = (uint)remain;
 					Buffer.BlockCopy(data, i * oncesz, writeB, 0, remain * 512);
 					pf->Dcs = (UInt16)~CheckSum16(writeB, (uint)(remain * 512));
-					pf->Hdr.Checksum = (UInt16)~CheckSum16(cmd_ackB, 12 + CmdLen);
+					pf->Hdr.Checksum = (UInt16)~CheckSum16(cmd_ackB, HEADER_LENGTH + CmdLen);
 
 					pf->Hdr.Payloadlen = Swap32(pf->Hdr.Payloadlen);
 					pf->Sector = Swap32(pf->Sector);
@@ -1245,9 +1245,9 @@ namespace Model
 					pf->Hdr.Checksum = Swap16(pf->Hdr.Checksum);
 
 					ClearInBuffer(sp);
-					SendData(sp, cmd_ackB, 0, 12 + CmdLen);
+					SendData(sp, cmd_ackB, 0, HEADER_LENGTH + CmdLen);
 
-					ReceiveData(sp, cmd_ackB, 0, 12);
+					ReceiveData(sp, cmd_ackB, 0, HEADER_LENGTH);
 					if (pa->Hdr.Magic != HEADER_MAGIC)
 					{
 						System.Console.WriteLine(TAG + "FlashWrite cmd invalid response!!");
@@ -1256,7 +1256,7 @@ namespace Model
 					}
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 					{
-						ReceiveData(sp, cmd_ackB, 12, 1);
+						ReceiveData(sp, cmd_ackB, HEADER_LENGTH, 1);
 						System.Console.WriteLine(TAG + "FlashWrite sector {0} failed, eflag is set(cmd), type {1}!!", sector + 32 * i, pa->err);
 						return -pa->err;
 					}
@@ -1273,7 +1273,7 @@ namespace Model
 
 						if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 						{
-							if (CheckSum16(cmd_ackB, 12) != 0xFFFF)
+							if (CheckSum16(cmd_ackB, HEADER_LENGTH) != 0xFFFF)
 							{
 								System.Console.WriteLine(TAG + "FlashWrite cmd response checksum error");
 								return -1;
@@ -1282,7 +1282,7 @@ namespace Model
 
 						SendData(sp, writeB, 0, (uint)(remain * 512));
 
-						ReceiveData(sp, cmd_ackB, 0, 12);
+						ReceiveData(sp, cmd_ackB, 0, HEADER_LENGTH);
 						if (pa->Hdr.Magic != HEADER_MAGIC)
 						{
 							System.Console.WriteLine(TAG + "FlashWrite data invalid response!!");
@@ -1291,7 +1291,7 @@ namespace Model
 						}
 						if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 						{
-							ReceiveData(sp, cmd_ackB, 12, 1);
+							ReceiveData(sp, cmd_ackB, HEADER_LENGTH, 1);
 							System.Console.WriteLine(TAG + "FlashWrite sector {0} failed(data), eflag is set, type {1}!!", sector + 32 * i, pa->err);
 							return -pa->err;
 						}
@@ -1308,7 +1308,7 @@ namespace Model
 
 							if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 							{
-								if (CheckSum16(cmd_ackB, 12) != 0xFFFF)
+								if (CheckSum16(cmd_ackB, HEADER_LENGTH) != 0xFFFF)
 								{
 									System.Console.WriteLine(TAG + "FlashWrite data response checksum error");
 									return -1;
@@ -1352,7 +1352,7 @@ namespace Model
 					prd->CmdID = CmdID.MBOOT_CMDID_FLASH_READ;
 					prd->Sector = (uint)(sector + 32 * i);
 					prd->SecNum = 32;
-					prd->Hdr.Checksum = (UInt16)~CheckSum16(cmd_respB, 12 + CmdLen);
+					prd->Hdr.Checksum = (UInt16)~CheckSum16(cmd_respB, HEADER_LENGTH + CmdLen);
 
 					prd->Hdr.Payloadlen = Swap32(prd->Hdr.Payloadlen);
 					prd->Sector = Swap32(prd->Sector);
@@ -1360,9 +1360,9 @@ namespace Model
 					prd->Hdr.Checksum = Swap16(prd->Hdr.Checksum);
 
 					ClearInBuffer(sp);
-					SendData(sp, cmd_respB, 0, 12 + CmdLen);
+					SendData(sp, cmd_respB, 0, HEADER_LENGTH + CmdLen);
 
-					ReceiveData(sp, cmd_respB, 0, 12);
+					ReceiveData(sp, cmd_respB, 0, HEADER_LENGTH);
 					if (pa->Hdr.Magic != HEADER_MAGIC)
 					{
 						System.Console.WriteLine(TAG + "FlashRead cmd invalid response!!");
@@ -1371,7 +1371,7 @@ namespace Model
 					}
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 					{
-						ReceiveData(sp, cmd_respB, 12, 1);
+						ReceiveData(sp, cmd_respB, HEADER_LENGTH, 1);
 						System.Console.WriteLine(TAG + "FlashRead sector {0} failed(cmd), eflag is set, type {1}!!", sector + 32 * i, pa->err);
 						return -pa->err;
 					}
@@ -1388,7 +1388,7 @@ namespace Model
 						ReceiveData(sp, readbuf, 0, (uint)oncesz);
 						if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 						{
-							if (CheckSum16(cmd_respB, 12) + CheckSum16(readbuf, (uint)oncesz) != 0xFFFF)
+							if (CheckSum16(cmd_respB, HEADER_LENGTH) + CheckSum16(readbuf, (uint)oncesz) != 0xFFFF)
 							{
 								System.Console.WriteLine(TAG + "FlashRead data checksum error");
 								return -1;
@@ -1408,7 +1408,7 @@ namespace Model
 					prd->CmdID = CmdID.MBOOT_CMDID_FLASH_READ;
 					prd->Sector = (uint)(sector + 32 * i);
 					prd->SecNum = (uint)remain;
-					prd->Hdr.Checksum = (UInt16)~CheckSum16(cmd_respB, 12 + CmdLen);
+					prd->Hdr.Checksum = (UInt16)~CheckSum16(cmd_respB, HEADER_LENGTH + CmdLen);
 
 					prd->Hdr.Payloadlen = Swap32(prd->Hdr.Payloadlen);
 					prd->Sector = Swap32(prd->Sector);
@@ -1416,9 +1416,9 @@ namespace Model
 					prd->Hdr.Checksum = Swap16(prd->Hdr.Checksum);
 
 					ClearInBuffer(sp);
-					SendData(sp, cmd_respB, 0, 12 + CmdLen);
+					SendData(sp, cmd_respB, 0, HEADER_LENGTH + CmdLen);
 
-					ReceiveData(sp, cmd_respB, 0, 12);
+					ReceiveData(sp, cmd_respB, 0, HEADER_LENGTH);
 					if (pa->Hdr.Magic != HEADER_MAGIC)
 					{
 						System.Console.WriteLine(TAG + "FlashRead invalid response!!");
@@ -1427,7 +1427,7 @@ namespace Model
 					}
 					if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_ERROR) != 0)
 					{
-						ReceiveData(sp, cmd_respB, 12, 1);
+						ReceiveData(sp, cmd_respB, HEADER_LENGTH, 1);
 						System.Console.WriteLine(TAG + "FlashRead sector {0} failed(cmd), eflag is set, type {1}!!", sector + 32 * i, pa->err);
 						return -pa->err;
 					}
@@ -1444,7 +1444,7 @@ namespace Model
 						ReceiveData(sp, readbuf, 0, (uint)(remain * 512));
 						if ((pa->Hdr.Flags & CMDFlag.MBOOT_HFLAG_CHECK) != 0)
 						{
-							if (CheckSum16(cmd_respB, 12) + CheckSum16(readbuf, (uint)remain * 512) != 0xFFFF)
+							if (CheckSum16(cmd_respB, HEADER_LENGTH) + CheckSum16(readbuf, (uint)remain * 512) != 0xFFFF)
 							{
 								System.Console.WriteLine(TAG + "FlashRead data checksum error");
 								return -1;
