@@ -298,7 +298,7 @@ namespace Model
 			uint CmdLen = (uint)(len + Marshal.SizeOf(typeof(CmdRW)) - HEADER_LENGTH);
 
 			byte[] cmdAckB = new byte[HEADER_LENGTH + CmdLen];
-			Console.WriteLine(TAG + "WriteBytes: addr " + Convert.ToString((long)addr, 16) + ", len " + len);
+			Console.WriteLine(TAG + "WriteBytes: addr " + Convert.ToString(addr, 16) + ", len " + len);
 			fixed (byte* B = cmdAckB)
 			{
 				CmdRW* pw = (CmdRW*)B;
@@ -387,7 +387,7 @@ namespace Model
 			uint CmdLen = (uint)(Marshal.SizeOf(typeof(CmdRW)) - HEADER_LENGTH);
 			byte[] cmd_respB = new byte[HEADER_LENGTH + 8];
 
-			Console.WriteLine(TAG + "ReadBytes: addr " + Convert.ToString((long)addr, 16) + ", len " + len);
+			Console.WriteLine(TAG + "ReadBytes: addr " + Convert.ToString(addr, 16) + ", len " + len);
 			fixed (byte* B = cmd_respB)
 			{
 				CmdRW* pw = (CmdRW*)B;
@@ -899,7 +899,7 @@ namespace Model
 							return -1;
 						}
 					}
-					System.Console.WriteLine(TAG + "SetPC done, the system will jump to {0}!!", Convert.ToString((long)pc, 16));
+					System.Console.WriteLine(TAG + "SetPC done, the system will jump to {0}!!", Convert.ToString(pc, 16));
 				}
 			}
 
@@ -1040,10 +1040,10 @@ namespace Model
 		/* erase flash */
 		public static unsafe int FlashErase(SerialPort sp, FLASHEraseCmd ecmd, uint addr)
 		{
-			uint CmdLen = (uint)(((byte)(ecmd) == 0 ? 2 : 6));
+			uint CmdLen = (uint)(ecmd == FLASHEraseCmd.MBOOT_FLASH_ECMD_CHIP ? 2 : 6);
 
 			byte[] cmd_ackB = new byte[HEADER_LENGTH + CmdLen];
-			Console.WriteLine(TAG + "Flash Erase, addr {0}", Convert.ToString((long)addr, 16));
+			Console.WriteLine(TAG + "Flash Erase, addr {0}", Convert.ToString(addr, 16));
 			fixed (byte* B = cmd_ackB)
 			{
 				CmdFlashErase* pe = (CmdFlashErase*)B;
@@ -1056,7 +1056,7 @@ namespace Model
 				pe->Hdr.Payloadlen = CmdLen;
 				pe->CmdID = CmdID.MBOOT_CMDID_FLASH_ERASE;
 				pe->EraseCmd = ecmd;
-				if((byte)(ecmd) != 0)
+				if(ecmd != FLASHEraseCmd.MBOOT_FLASH_ECMD_CHIP)
 				{
 					pe->Addr = addr;
 				}
@@ -1064,7 +1064,7 @@ namespace Model
 
 				pe->Hdr.Payloadlen = Swap32(pe->Hdr.Payloadlen);
 				pe->Hdr.Checksum = Swap16(pe->Hdr.Checksum);
-				if((byte)(ecmd) != 0)
+				if(ecmd != FLASHEraseCmd.MBOOT_FLASH_ECMD_CHIP)
 				{
 					pe->Addr = Swap32(pe->Addr);
 				}
