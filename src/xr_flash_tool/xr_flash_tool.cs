@@ -15,12 +15,12 @@ namespace xr_flash_tool
         // image header definitions
         // from fw20180312.h
         //
-        private const UInt32 IMAGE_MAGIC = (((UInt32)0x48495741));
-        private const UInt32 IMAGE_VERSION =           ((UInt32)0x00000000);
-        private const UInt32 IMAGE_LOAD =              ((UInt32)0x00040000);
-        private const UInt32 IMAGE_ENTRY =             ((UInt32)0x00040001);
-        private const UInt32 IMAGE_FINAL_POS =         ((UInt32)0xFFFFFFFF);
-        private const UInt32 IMAGE_ID =                ((UInt32)0xABCDEFA3); // modified 0.3.0
+        private const UInt32 IMAGE_MAGIC = 0x48495741;
+        private const UInt32 IMAGE_VERSION =           0x00000000;
+        private const UInt32 IMAGE_LOAD =              0x00040000;
+        private const UInt32 IMAGE_ENTRY =             0x00040001;
+        private const UInt32 IMAGE_FINAL_POS =         0xFFFFFFFF;
+        private const UInt32 IMAGE_ID =                0xABCDEFA3; // modified 0.3.0
         /* 
          * GENERIC HEADER FORMAT - 64 bytes
          * [ BIT  0... 31 ] : 0x48495741 PARTITION_MAGIC
@@ -283,7 +283,6 @@ namespace xr_flash_tool
                 //
                 // flash first sector
                 //
-                UInt16 sum;
                 imageHdr.dchsum = (UInt16)(~dataChksum);
                 IntPtr ip = Marshal.AllocHGlobal(IMAGE_HEADER_SIZE);
                 Marshal.StructureToPtr(imageHdr, ip, false);
@@ -355,7 +354,7 @@ namespace xr_flash_tool
         private void backgroundWorker_UpdataFW_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             // open serial port
-            appendMessage(("Open Seiral Port: " + comPort + " baudrate " + comBaudrate));
+            appendMessage("Open Seiral Port: " + comPort + " baudrate " + comBaudrate);
             System.IO.Ports.SerialPort sp = new System.IO.Ports.SerialPort(comPort, 115200, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One);
             try
             {
@@ -377,7 +376,7 @@ namespace xr_flash_tool
                 if (comBaudrate != 115200)
                 {
                     appendMessage("Set Seiral baudrate to " + comBaudrate);
-                    Model.MbootHost.SetUart(sp, (uint)(((uint)Model.MbootHost.UART_CFG.MBOOT_UART_SETHIGHBAUDRATE << 24) | comBaudrate));
+                    Model.MbootHost.SetUart(sp, ((uint)Model.MbootHost.UART_CFG.MBOOT_UART_SETHIGHBAUDRATE << 24) | comBaudrate);
                     if (!Model.MbootHost.SyncDevice(sp, 8000))
                     {
                         appendMessage("Failed to synchronize " + comPort + " with baudrate " + comBaudrate);
